@@ -27,7 +27,7 @@ internal static class NativeSelfTest
         {
             // The first window checks collapse and expand, and checks that StopRequested fires
             // exactly once even when a stop click is followed by a close.
-            using (var sharing = new SharingWindow("本机窗口可见性测试", allowControl: false, stopControl: false))
+            using (var sharing = new SharingWindow("本机窗口可见性测试", allowControl: false, hotkeyAvailable: false))
             {
                 var stops = 0;
                 var changes = 0;
@@ -97,7 +97,7 @@ internal static class NativeSelfTest
                 Check(stops == 1, "停止按钮和随后的窗口清理只触发一次停止", ref passed);
             }
 
-            using (var sharing = new SharingWindow("本机关闭测试", allowControl: false, stopControl: false))
+            using (var sharing = new SharingWindow("本机关闭测试", allowControl: false, hotkeyAvailable: false))
             {
                 var stops = 0;
                 sharing.StopRequested += () => stops++;

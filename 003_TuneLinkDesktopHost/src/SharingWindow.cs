@@ -227,6 +227,13 @@ internal sealed class SharingWindow : Form
         Location = new Point(Math.Max(area.Left, area.Right - Width - margin), area.Top + margin);
     }
 
+    /// <summary>
+    /// Mono's Windows Forms has no LogicalToDeviceUnits, so these scale logical 96-DPI units by the
+    /// form's current DPI themselves.
+    /// </summary>
+    private new int LogicalToDeviceUnits(int value) => (int)Math.Round(value * CurrentAutoScaleDimensions.Width / 96F);
+    private new Size LogicalToDeviceUnits(Size value) => new(LogicalToDeviceUnits(value.Width), LogicalToDeviceUnits(value.Height));
+
     private void RequestStop()
     {
         if (_stopSignaled)
