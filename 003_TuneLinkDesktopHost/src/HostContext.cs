@@ -50,6 +50,9 @@ internal sealed class HostContext : ApplicationContext
         _ui = new MessageWindow(EndSession);
         // Creates the hidden window now, so the reader thread can post to it from the first line.
         _ = _ui.Handle;
+        // Mono's console writer swallows write errors; a plain writer over stdout lets JsonOutput
+        // see a broken pipe and end the run.
+        Console.SetOut(new StreamWriter(Console.OpenStandardOutput(), new System.Text.UTF8Encoding(false)));
         _output = new JsonOutput(() => Post(ExitThread));
         _frames.Tick += (_, _) => SendFrame();
         new Thread(ReadCommands) { IsBackground = true }.Start();

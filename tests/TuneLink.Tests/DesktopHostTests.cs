@@ -63,7 +63,7 @@ public sealed class DesktopHostTests
     }
 
     [Fact]
-    public async Task HostRunRefusesMalformedCommandsASecondStartAndInputWithoutControl()
+    public async Task HostRunRefusesMalformedCommandsASecondStartAndInputWithoutControlAndEndsWhenStdoutBreaks()
     {
         using var host = Repo.Start("mono", null, Exe);
         Assert.Equal("INVALID_COMMAND", Code(await Ask(host, """{"type":""")));
@@ -72,7 +72,11 @@ public sealed class DesktopHostTests
         Assert.True((await Ask(host, start)).GetProperty("success").GetBoolean());
         Assert.Equal("BUSY", Code(await Ask(host, start)));
         Assert.Equal("CONTROL_DENIED", Code(await Ask(host, """{"type":"input","requestId":"3","input":"keyDown","key":65,"screenId":0,"screenRevision":1}""")));
-        host.StandardInput.Close();
+
+        // With stdout broken, the next answer cannot be written and the run ends.
+        host.StandardOutput.Close();
+        host.StandardInput.WriteLine("""{"type":"screens","requestId":"4"}""");
+        host.StandardInput.Flush();
         Assert.True(host.WaitForExit(30_000));
     }
 
