@@ -122,7 +122,7 @@ public sealed class RelayConnection : IAsyncDisposable
         {
             return;
         }
-        catch (Exception ex) when (ex is WebSocketException or IOException or JsonException or InvalidOperationException)
+        catch (Exception ex) when (ex is WebSocketException or IOException or JsonException or InvalidOperationException or InvalidDataException)
         {
             reason = "连接中断：" + ex.Message;
         }

@@ -72,6 +72,13 @@ public sealed class AccountAndRelayTests(StandIns standIns) : IClassFixture<Stan
         Assert.True(ScreenFramePacket.TryDecode(await frame.Task.WaitAsync(Wait), out var decoded));
         Assert.Equal((2, 5L, 5), (decoded!.ScreenId, decoded.ScreenRevision, decoded.Jpeg.Length));
 
+        // A text message over 16 KB ends the receiving loop as a broken connection, and closing it raises nothing.
+        var broken = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        second.Disconnected += reason => broken.TrySetResult(reason);
+        await first.SendAsync(new WireMessage { Type = "chat", Message = new string('x', 20_000) });
+        Assert.Equal("连接中断：消息超过大小限制。", await broken.Task.WaitAsync(Wait));
+        await second.CloseAsync();
+
         await using var stranger = new RelayConnection();
         var refused = await Assert.ThrowsAsync<WebSocketException>(() => stranger.ConnectAsync(standIns.Config, new string('A', 43)));
         Assert.Contains("401", refused.Message);
