@@ -10,7 +10,7 @@ namespace TuneLink.Tests;
 
 public sealed class DesktopHostTests
 {
-    private static readonly string Exe = Path.Combine(Repo.Output("003_TuneLinkDesktopHost", "net48"), "TuneLink.DesktopHost.exe");
+    private static readonly string Exe = Path.Combine(Repo.Output("TuneLink.DesktopHost", "net48"), "TuneLink.DesktopHost.exe");
     private readonly List<string> _seen = [];
 
     [Fact]

@@ -16,7 +16,7 @@ internal static class Repo
 
     internal static string Root { get; } = FindRoot(AppContext.BaseDirectory);
 
-    /// <summary>The output folder of a project of the solution, e.g. Output("002_part", "net48").</summary>
+    /// <summary>The output folder of a project of the solution, e.g. Output("UpdateLauncher", "net48").</summary>
     internal static string Output(string project, string framework) => Path.Combine(Root, project, "bin", Configuration, framework);
 
     internal static Process Start(string file, string? workingDirectory, params string[] arguments)

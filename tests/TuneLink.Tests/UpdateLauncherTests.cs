@@ -72,7 +72,7 @@ public sealed class UpdateLauncherTests : IDisposable
 
     private static int Launch(string workingDirectory, params string[] arguments)
     {
-        using var process = Repo.Start("mono", workingDirectory, [Path.Combine(Repo.Output("002_part", "net48"), "UpdateLauncher.exe"), .. arguments]);
+        using var process = Repo.Start("mono", workingDirectory, [Path.Combine(Repo.Output("UpdateLauncher", "net48"), "UpdateLauncher.exe"), .. arguments]);
         Assert.True(process.WaitForExit(30_000));
         return process.ExitCode;
     }
