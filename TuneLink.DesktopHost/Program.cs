@@ -1,124 +1,50 @@
 /*
- * Defines the host command record, builds validated capture settings from it, and writes outgoing
- * messages as JSON lines on standard output. CaptureOptions.From takes each field from the
- * command, then the previous settings, then a default, and throws a coded HostFailure when a
- * result is out of range. JsonOutput serializes on the caller's thread into a bounded queue, and
- * one background pump drains that queue to the console, flushing after every line.
+ * Sets up Windows Forms and UTF-8 console streams, then chooses a mode from the exact argument
+ * list. The options are the two self-tests, a consent preview that takes one mode argument, or,
+ * with no arguments, the normal host run by HostContext on the message loop. Any other argument
+ * list returns 2 without showing a window.
  */
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using System.Runtime.InteropServices;
-using System.Threading.Channels;
-using TuneLink.Shared;
-using Image = System.Drawing.Image;
-using Rectangle = System.Drawing.Rectangle;
-using Point = System.Drawing.Point;
-using Size = System.Drawing.Size;
-using Color = System.Drawing.Color;
+using TuneLink.Customer;
 
 namespace TuneLink.DesktopHost;
 
-internal sealed record HostCommand
+internal static class Program
 {
-    public string Type { get; init; } = "";
-    public string RequestId { get; init; } = "";
-    public string? SessionId { get; init; }
-    public string? PeerName { get; init; }
-    public string? PeerUid { get; init; }
-    public int? ScreenId { get; init; }
-    public long ScreenRevision { get; init; }
-    public int? Quality { get; init; }
-    public int? MaxWidth { get; init; }
-    public int? MaxHeight { get; init; }
-    public int? Fps { get; init; }
-    public bool? Enabled { get; init; }
-    public bool AllowControl { get; init; }
-    public string? Mode { get; init; }
-    public string? AuthMode { get; init; }
-    public bool PasswordAccessGranted { get; init; }
-    public bool SameAccountAccessGranted { get; init; }
-    public string? Input { get; init; }
-    public string? Button { get; init; }
-    public double X { get; init; }
-    public double Y { get; init; }
-    public int Key { get; init; }
-    public int Delta { get; init; }
     /// <summary>
-    /// A grant counts only when its flag matches the declared AuthMode, so PasswordAccessGranted
-    /// set alongside AuthMode "sameAccount" gives false.
+    /// Windows Forms needs its main thread in a single-threaded apartment.
     /// </summary>
-    internal bool HasPasswordGrant => AuthMode == "password" && PasswordAccessGranted;
-    internal bool HasSameAccountGrant => AuthMode == "sameAccount" && SameAccountAccessGranted;
-}
-
-internal sealed record CaptureOptions(int Quality = 50, int MaxWidth = 1280, int MaxHeight = 720, int Fps = 3)
-{
-    internal static CaptureOptions From(HostCommand command, CaptureOptions? previous = null)
+    [STAThread]
+    private static int Main(string[] args)
     {
-        // Example: with a previous Fps of 5 and a command Fps of null, the result is 5; with no
-        // previous settings, it is 3.
-        var o = new CaptureOptions(command.Quality ?? previous?.Quality ?? 50,
-            command.MaxWidth ?? previous?.MaxWidth ?? 1280,
-            command.MaxHeight ?? previous?.MaxHeight ?? 720,
-            command.Fps ?? previous?.Fps ?? 3);
-        // The check runs after merging, so an out-of-range previous value that the command does
-        // not override is rejected too. The bounds are inclusive: for example, MaxWidth 2560
-        // throws INVALID_OPTIONS.
-        if (o.Quality is < 20 or > 85 || o.MaxWidth is < 160 or > 1920 || o.MaxHeight is < 90 or > 1080 || o.Fps is < 1 or > 10)
-            throw new HostFailure("INVALID_OPTIONS", "画质、尺寸或帧率超出范围。");
-        return o;
-    }
-}
-
-internal sealed class HostFailure(string code, string message) : Exception(message)
-{
-    internal string Code { get; } = code;
-}
-
-internal sealed class JsonOutput : IDisposable
-{
-    /// <summary>
-    /// Under Web defaults, names are camelCase. When deserializing, unknown members throw, and JSON
-    /// nested deeper than 8 levels fails.
-    /// </summary>
-    internal static JsonSerializerOptions Json { get; } = new(JsonSerializerDefaults.Web)
-    { MaxDepth = 8, UnmappedMemberHandling = JsonUnmappedMemberHandling.Disallow };
-    private readonly Task _pump;
-    private readonly Action _broken;
-    /// <summary>
-    /// When the eight slots are full, SendAsync waits for space, while TryFrame returns false and
-    /// the message is dropped.
-    /// </summary>
-    private readonly Channel<string> _queue = Channel.CreateBounded<string>(new BoundedChannelOptions(8)
-    { SingleReader = true, FullMode = BoundedChannelFullMode.Wait });
-    private readonly CancellationTokenSource _closed = new();
-    internal JsonOutput(Action broken) { _broken = broken; _pump = Task.Run(PumpAsync); }
-    internal async ValueTask SendAsync(object value, CancellationToken token = default)
-    {
-        // After Dispose, messages are discarded without notice.
-        if (_closed.IsCancellationRequested) return;
-        try { await _queue.Writer.WriteAsync(JsonSerializer.Serialize(value, Json), token); }
-        catch (ChannelClosedException) { _broken(); }
-    }
-    /// <summary>
-    /// Returning false lets a caller skip a frame instead of blocking.
-    /// </summary>
-    internal bool TryFrame(object value) => !_closed.IsCancellationRequested && _queue.Writer.TryWrite(JsonSerializer.Serialize(value, Json));
-    private async Task PumpAsync()
-    {
-        try
+        ApplicationConfiguration.Initialize();
+        // Neither encoding writes a byte-order mark, and the input decoder throws on malformed
+        // UTF-8 instead of substituting characters.
+        Console.InputEncoding = new System.Text.UTF8Encoding(false, true);
+        Console.OutputEncoding = new System.Text.UTF8Encoding(false);
+        // No network, CompanionSession, capture or input injection in this mode.
+        if (args is { Length: 1 } && args[0] == "--self-test")
         {
-            await foreach (var line in _queue.Reader.ReadAllAsync(_closed.Token))
-            {
-                await Console.Out.WriteLineAsync(line.AsMemory(), _closed.Token);
-                await Console.Out.FlushAsync(_closed.Token);
-            }
+            return NativeSelfTest.Run();
         }
-        catch (Exception exception) when (exception is IOException or OperationCanceledException or ObjectDisposedException) { _broken(); }
+        if (args is { Length: 1 } && args[0] == "--native-capture-test")
+        {
+            return NativeCaptureTest.Run();
+        }
+        // The mode text is passed through as is, and ConsentPreview's result becomes the exit
+        // code.
+        if (args is { Length: 2 } && args[0] == "--consent-preview")
+        {
+            var mode = args[1];
+            return ConsentPreview.Run(mode);
+        }
+        if (args.Length != 0)
+        {
+            return 2;
+        }
+
+        using var context = new HostContext();
+        // Blocks until the context ends the message loop; the using statement then disposes it.
+        Application.Run(context);
+        return 0;
     }
-    /// <summary>
-    /// The writer is completed first so later writes fail. Cancelling then stops the pump, and
-    /// lines still in the queue may never be written.
-    /// </summary>
-    public void Dispose() { _queue.Writer.TryComplete(); _closed.Cancel(); }
 }
