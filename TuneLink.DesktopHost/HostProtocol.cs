@@ -7,14 +7,7 @@
  */
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using System.Runtime.InteropServices;
 using System.Threading.Channels;
-using TuneLink.Shared;
-using Image = System.Drawing.Image;
-using Rectangle = System.Drawing.Rectangle;
-using Point = System.Drawing.Point;
-using Size = System.Drawing.Size;
-using Color = System.Drawing.Color;
 
 namespace TuneLink.DesktopHost;
 

@@ -79,7 +79,7 @@ internal static class NativeSelfTest
 
                 // The system minimize command must only move to the recoverable collapsed presentation;
                 // it is not the user's explicit stop button and must not end the session.
-                PostMessage(sharing.Handle, (uint)0x0112, 61_472, 0);
+                PostMessage(sharing.Handle, 0x0112, 61_472, 0);
                 // PostMessage only queues the command, so this pump is what delivers it before the
                 // check.
                 Application.DoEvents();

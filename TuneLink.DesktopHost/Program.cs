@@ -34,8 +34,7 @@ internal static class Program
         // code.
         if (args is { Length: 2 } && args[0] == "--consent-preview")
         {
-            var mode = args[1];
-            return ConsentPreview.Run(mode);
+            return ConsentPreview.Run(args[1]);
         }
         if (args.Length != 0)
         {
