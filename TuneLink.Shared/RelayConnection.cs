@@ -68,7 +68,7 @@ public sealed class RelayConnection : IAsyncDisposable
     public Task SendFrameAsync(byte[] frame, CancellationToken token = default)
     {
         // 2,097,152 bytes, the same limit the receive loop applies to binary messages.
-        if (frame.Length > 2 * 1024 * 1024) throw new ArgumentException("画面超过大小限制。", nameof(frame));
+        if (frame.Length > Protocol.MaxFrameBytes) throw new ArgumentException("画面超过大小限制。", nameof(frame));
         return SendBytesAsync(frame, WebSocketMessageType.Binary, token);
     }
 
@@ -105,7 +105,7 @@ public sealed class RelayConnection : IAsyncDisposable
                     if (result.MessageType == WebSocketMessageType.Close) return;
                     messageType ??= result.MessageType;
                     if (result.MessageType != messageType) throw new InvalidDataException("消息格式错误。");
-                    int limit = result.MessageType == WebSocketMessageType.Binary ? 2 * 1024 * 1024 : 16 * 1024;
+                    int limit = result.MessageType == WebSocketMessageType.Binary ? Protocol.MaxFrameBytes : Protocol.MaxTextBytes;
                     // Example: 10,000 text bytes arriving after 8,000 make 18,000, which is over
                     // 16,384 and ends the loop.
                     if (message.Length + result.Count > limit) throw new InvalidDataException("消息超过大小限制。");

@@ -20,7 +20,7 @@ public static class ScreenFramePacket
         if (screenId is < 0 or > 63 || screenRevision < 1) throw new ArgumentOutOfRangeException(nameof(screenId));
         // The JPEG must start with the FF D8 marker and be at most 2,097,136 bytes, so the packet
         // fits in 2 MiB.
-        if (jpeg.Length < 4 || jpeg.Length > 2 * 1024 * 1024 - HeaderLength || jpeg[0] != 0xff || jpeg[1] != 0xd8) throw new ArgumentException("无效的屏幕 JPEG 数据。", nameof(jpeg));
+        if (jpeg.Length < 4 || jpeg.Length > Protocol.MaxFrameBytes - HeaderLength || jpeg[0] != 0xff || jpeg[1] != 0xd8) throw new ArgumentException("无效的屏幕 JPEG 数据。", nameof(jpeg));
         var result = new byte[HeaderLength + jpeg.Length];
         "TLC2"u8.CopyTo(result);
         BinaryPrimitives.WriteInt32LittleEndian(result.AsSpan(4), screenId);
@@ -33,7 +33,7 @@ public static class ScreenFramePacket
     {
         // 20 bytes is the header plus Encode's four-byte JPEG minimum.
         frame = null; const int v2Minimum = HeaderLength + 4;
-        if (packet.Length < v2Minimum || packet.Length > 2 * 1024 * 1024 || !packet[..4].SequenceEqual("TLC2"u8)) return false;
+        if (packet.Length < v2Minimum || packet.Length > Protocol.MaxFrameBytes || !packet[..4].SequenceEqual("TLC2"u8)) return false;
         int screenId = BinaryPrimitives.ReadInt32LittleEndian(packet[4..]); long revision = BinaryPrimitives.ReadInt64LittleEndian(packet[8..]);
         if (screenId is < 0 or > 63 || revision < 1 || packet[HeaderLength] != 0xff || packet[HeaderLength + 1] != 0xd8) return false;
         frame = new(screenId, revision, packet[HeaderLength..].ToArray());
