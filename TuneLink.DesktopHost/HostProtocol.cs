@@ -50,16 +50,16 @@ internal sealed record CaptureOptions(int Quality = 50, int MaxWidth = 1280, int
     {
         // Example: with a previous Fps of 5 and a command Fps of null, the result is 5; with no
         // previous settings, it is 3.
-        var o = new CaptureOptions(command.Quality ?? previous?.Quality ?? 50,
+        var options = new CaptureOptions(command.Quality ?? previous?.Quality ?? 50,
             command.MaxWidth ?? previous?.MaxWidth ?? 1280,
             command.MaxHeight ?? previous?.MaxHeight ?? 720,
             command.Fps ?? previous?.Fps ?? 3);
         // The check runs after merging, so an out-of-range previous value that the command does
         // not override is rejected too. The bounds are inclusive: for example, MaxWidth 2560
         // throws INVALID_OPTIONS.
-        if (o.Quality is < 20 or > 85 || o.MaxWidth is < 160 or > 1920 || o.MaxHeight is < 90 or > 1080 || o.Fps is < 1 or > 10)
+        if (options.Quality is < 20 or > 85 || options.MaxWidth is < 160 or > 1920 || options.MaxHeight is < 90 or > 1080 || options.Fps is < 1 or > 10)
             throw new HostFailure("INVALID_OPTIONS", "画质、尺寸或帧率超出范围。");
-        return o;
+        return options;
     }
 }
 

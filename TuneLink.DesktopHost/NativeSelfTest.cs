@@ -44,10 +44,10 @@ internal static class NativeSelfTest
                 var expanded = sharing.Size;
                 // Materialized once; each Single call throws if the expected control is missing or
                 // duplicated, which surfaces as FAIL.
-                var host = Descendants(sharing).ToArray();
-                var collapse = host.OfType<Button>().Single(item => item.Text == "收起");
-                var stop = host.OfType<Button>().Single(item => item.AccessibleName == "立即停止协助");
-                var control = host.OfType<CheckBox>().Single();
+                var controls = Descendants(sharing).ToArray();
+                var collapse = controls.OfType<Button>().Single(item => item.Text == "收起");
+                var stop = controls.OfType<Button>().Single(item => item.AccessibleName == "立即停止协助");
+                var control = controls.OfType<CheckBox>().Single();
                 Check(collapse.Visible && collapse.Enabled, "展开布局显示收起按钮", ref passed);
 
                 collapse.PerformClick();
@@ -61,7 +61,7 @@ internal static class NativeSelfTest
                     sharing.TopMost &&
                     sharing.WindowState == FormWindowState.Normal &&
                     VisibleAssistanceWindow.IsActuallyVisible(sharing) &&
-                    host.OfType<Label>().Any(item => item.Text == "正在共享屏幕" && item.Visible) &&
+                    controls.OfType<Label>().Any(item => item.Text == "正在共享屏幕" && item.Visible) &&
                     stop.Visible && stop.Enabled,
                     "收起后共享状态与停止按钮始终可见",
                     ref passed);
