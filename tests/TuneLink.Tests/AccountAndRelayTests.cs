@@ -1,5 +1,5 @@
 /*
- * Sign-in and relay jobs through AccountClient and RelayConnection against the stand-ins. Each
+ * Sign-in and the relay through AccountClient and RelayConnection against the stand-ins. Each
  * phone may ask for one code a minute, so every test signs in with a phone of its own.
  */
 using System.Net.WebSockets;
